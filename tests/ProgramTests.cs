@@ -87,21 +87,15 @@ namespace GoogleMoviesParser.Tests
 
         private static readonly BsonArray Seed = BsonDocument.Parse(File.ReadAllText(Path.Combine(ProgramTests.Root, "stubs", "seed.json")))["contributions"]["ContributionMoviesProvider"].AsBsonArray;
 
-        private static BsonValue Category(string provider, int index)
-        {
-            return Providers.Find(new BsonDocument("Name", provider)).Single()["Categories"][index];
-        }
-
         private static void AssertParsed(string key, string provider, params string[] movies)
         {
             Assert.Equal(0, ProgramTests.Run(key).ExitCode);
 
-            var category = Category(provider, 0);
-            Assert.Equal(movies, category["Movies"].AsBsonArray.Select(m => $"{m["Name"]} {m["Year"]}"));
-            Assert.NotEqual(Guid.Empty, category["_id"].AsGuid);
+            var categories = Providers.Find(new BsonDocument("Name", provider)).Single()["Categories"].AsBsonArray;
+            Assert.Equal(movies, categories[0]["Movies"].AsBsonArray.Select(m => $"{m["Name"]} {m["Year"]}"));
+            Assert.NotEqual(Guid.Empty, categories[0]["_id"].AsGuid);
             // Only the parsed category is replaced: one that found nothing is as it was.
-            var seed = Seed.Single(p => p["Name"] == provider)["Categories"].AsBsonArray;
-            Assert.Equal(seed.Skip(1), Providers.Find(new BsonDocument("Name", provider)).Single()["Categories"].AsBsonArray.Skip(1));
+            Assert.Equal(Seed.Single(p => p["Name"] == provider)["Categories"].AsBsonArray.Skip(1), categories.Skip(1));
         }
 
         [Fact]
