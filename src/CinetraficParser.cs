@@ -106,9 +106,9 @@ namespace GoogleMoviesParser
                                             });
                                     }
                                     catch (Exception ex)
-                                        {
-                                            Logger.Error(ex.ToString());
-                                        }
+                                    {
+                                        Logger.Error(ex.ToString());
+                                    }
                                 });
 
                                 // Saves partial progress every fifth page so a later failure does
@@ -126,11 +126,10 @@ namespace GoogleMoviesParser
                         Common.Datas.MongoContext.Instance.ContributionMoviesProviderCollectionFactory.UpdateCategory(Provider.Name, category.obj);
                     }
                     catch (Exception ex)
-                        {
-                            Logger.Error(ex.ToString());
-                        }
+                    {
+                        Logger.Error(ex.ToString());
                     }
-                );
+                });
             }
         }
 

@@ -76,10 +76,10 @@ namespace GoogleMoviesParser
                             Common.Datas.MongoContext.Instance.ContributionMoviesProviderCollectionFactory.UpdateCategory(Provider.Name, category);
                         }
                     }
-                                    catch (System.Exception ex)
-                                {
-                                    Logger.Error(ex.ToString());
-                                }
+                    catch (System.Exception ex)
+                    {
+                        Logger.Error(ex.ToString());
+                    }
                 });
             }
         }
