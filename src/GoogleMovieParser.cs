@@ -95,7 +95,7 @@ namespace GoogleMoviesParser
             {
                 // Waits up to 20 seconds for any element whose class contains kltat; the 50-second
                 // wait built above is never used.
-                var genderElement = new WebDriverWait(driver, TimeSpan.FromSeconds(20)).Until(ExpectedConditions.ElementExists(relationsBy));
+                new WebDriverWait(driver, TimeSpan.FromSeconds(20)).Until(ExpectedConditions.ElementExists(relationsBy));
             }
             catch (NoSuchElementException e)
             {
@@ -110,15 +110,15 @@ namespace GoogleMoviesParser
             // Appends a closing tr tag to every table row that ends at the next row or at the end
             // of its body or table, so unclosed rows are nested as siblings when HtmlAgilityPack
             // builds the tree.
-            string HtmlAgilityPackFix = Regex.Replace(driver.PageSource, "<tr[^>]*>(?:(?!</?tr>|</tbody>|</table>).)*?(?=<tr[^>]*>|</tbody>|</table>)", "$&</tr>", (RegexOptions.IgnoreCase | RegexOptions.Singleline));
+            string HtmlAgilityPackFix = Regex.Replace(driver.PageSource, "<tr[^>]*>(?:(?!</?tr>|</tbody>|</table>).)*?(?=<tr[^>]*>|</tbody>|</table>)", "$&</tr>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             doc.LoadHtml(HtmlAgilityPackFix);
 
             if (doc.DocumentNode != null)
             {
-                HtmlNode v2 = doc.DocumentNode.SelectSingleNode("//body");
-                if (v2 != null)
+                HtmlNode body = doc.DocumentNode.SelectSingleNode("//body");
+                if (body != null)
                 {
-                    repage = v2.ParentNode;
+                    repage = body.ParentNode;
                 }
 
                 this._pageResult = doc.DocumentNode;
