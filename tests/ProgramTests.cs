@@ -46,7 +46,7 @@ namespace GoogleMoviesParser.Tests
     }
 
     /// <summary>
-    /// The stand-ins of stubs/, started once from stubs/seed.json for the job tests.
+    /// The stand-ins of stubs/, started once from stubs/seed.json for the parser tests.
     /// </summary>
     public sealed class StandIns : IDisposable
     {
@@ -81,7 +81,7 @@ namespace GoogleMoviesParser.Tests
         }
     }
 
-    public class JobTests : IClassFixture<StandIns>
+    public class ParserTests : IClassFixture<StandIns>
     {
         private static readonly IMongoCollection<BsonDocument> Providers = new MongoClient("mongodb://127.0.0.1:27017").GetDatabase("contributions").GetCollection<BsonDocument>("ContributionMoviesProvider");
 
