@@ -53,8 +53,8 @@ namespace GoogleMoviesParser
 
                         // The second-to-last pager link is read as the highest page number; the
                         // last one is taken to be a "next" style link. A pager with a single link
-                        // makes ElementAt throw, which only the category-level catch handles.
-                        var lastPagerLink = lastPagerLinks?.ElementAt(lastPagerLinks.Count - 2).SelectSingleNode(".//div");
+                        // gives none, so only page 1 is read.
+                        var lastPagerLink = lastPagerLinks?.ElementAtOrDefault(lastPagerLinks.Count - 2)?.SelectSingleNode(".//div");
 
                         if (lastPagerLink != null)
                             nbPages = int.Parse(Utility.InnerTextCleaner(lastPagerLink.InnerText)) + 2;
@@ -71,11 +71,15 @@ namespace GoogleMoviesParser
 
                                 var items = PageResult.SelectNodes("//div[contains(@class,'liste_film_tm')]");
 
-                                // This return leaves the whole ForEach lambda for the category, so
-                                // later pages are not read and the final UpdateCategory is
-                                // skipped.
+                                // A page without films is passed over once films were found, so the
+                                // later pages are read and the final UpdateCategory saves them; a
+                                // category without any so far is left as stored.
                                 if (items == null)
+                                {
+                                    if (category.obj.Movies.Any())
+                                        continue;
                                     return;
+                                }
 
                                 items.ForEach(item =>
                                 {

@@ -62,11 +62,14 @@ namespace GoogleMoviesParser
                                     if (parsedMovieYearResult != null)
                                     {
                                         string parsedMovieYearCleaned = parsedMovieYearResult.InnerText.InnerTextCleaner();
-                                        category.Movies.Add(new ContributionMoviesItem()
-                                        {
-                                            Name = parsedMovieNameResult,
-                                            Year = parsedMovieYearCleaned
-                                        });
+                                        // Each title and year is kept once, so repeated runs add
+                                        // only new films.
+                                        if (category.Movies.All(a => a.Name != parsedMovieNameResult || a.Year != parsedMovieYearCleaned))
+                                            category.Movies.Add(new ContributionMoviesItem()
+                                            {
+                                                Name = parsedMovieNameResult,
+                                                Year = parsedMovieYearCleaned
+                                            });
                                     }
                                 });
 
@@ -81,7 +84,7 @@ namespace GoogleMoviesParser
                     }
                     catch (Exception e)
                     {
-                        e.ToString();
+                        Console.WriteLine(e.ToString());
                     }
                 });
             }
@@ -97,7 +100,7 @@ namespace GoogleMoviesParser
                 // wait built above is never used.
                 new WebDriverWait(driver, TimeSpan.FromSeconds(20)).Until(ExpectedConditions.ElementExists(relationsBy));
             }
-            catch (NoSuchElementException e)
+            catch (WebDriverTimeoutException e)
             {
                 Console.WriteLine(e.Message);
             }

@@ -60,13 +60,13 @@ namespace GoogleMoviesParser
                                     var year = Utility.InnerTextCleaner(yearDiv.InnerText);
 
                                     // Movies are appended to whatever the category already holds,
-                                    // with no reset and no duplicate check, so repeated runs
-                                    // accumulate entries.
-                                    category.Movies.Add(new Common.SharedObject.ContributionMoviesItem
-                                    {
-                                        Name = title,
-                                        Year = year
-                                    });
+                                    // each title and year once, so repeated runs add only new films.
+                                    if (category.Movies.All(a => a.Name != title || a.Year != year))
+                                        category.Movies.Add(new Common.SharedObject.ContributionMoviesItem
+                                        {
+                                            Name = title,
+                                            Year = year
+                                        });
                                 }
                             });
 

@@ -23,7 +23,7 @@ namespace GoogleMoviesParser
         private ProviderMovieFabric()
         {
             Add(ProviderMovieType.Google, () => new GoogleTagsMovieParser());
-            Add(ProviderMovieType.SensCritic, () => new SensCritiqueParser());
+            Add(ProviderMovieType.SensCritic, () => new SensCritique.SensCritiqueParser());
             Add(ProviderMovieType.CineTrafic, () => new CinetraficParser());
         }
 

@@ -55,8 +55,14 @@ namespace GoogleMoviesParser
 						var movies = PageResult.SelectNodes("//li[contains(@class,'elli-item')]");
 						if (movies == null)
 							movies = PageResult.SelectNodes("//li[contains(@class,'elpo-item')]");
+						// A page without films is passed over once films were found, so they are
+						// saved below; a category without any so far is left as stored.
 						if (movies == null)
+						{
+							if (category.Movies.Any())
+								continue;
 							return;
+						}
 						movies.ForEach(item =>
 						{
 							var nameSection = item.SelectSingleNode(".//a[@class='elco-anchor']");

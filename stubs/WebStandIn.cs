@@ -1,7 +1,8 @@
 // Stand-in for the three web sites that the parsers read, which can't be reached from here: the
 // search site (https, with a certificate made at start) answers /search?q= with the films of a
 // small catalogue that match every query word; the two list sites (http) show the films of a
-// catalogue word, two a page. The markup is what the parsers' XPaths read, nothing more.
+// catalogue word, two a page, and their pagers count one page past a full last page, so that page
+// shows no film. The markup is what the parsers' XPaths read, nothing more.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -17,7 +18,7 @@ namespace Stubs
         {
             ("Alien", "1979", "science fiction horreur"),
             ("Blade Runner", "1982", "science fiction"),
-            ("Matrix", "1999", "science fiction action"),
+            ("Matrix", "1999", "science fiction action aventure"),
             ("Interstellar", "2014", "science fiction aventure"),
             ("Jurassic Park", "1993", "aventure"),
             ("Les Aventuriers de l'arche perdue", "1981", "aventure action"),
@@ -42,8 +43,8 @@ namespace Stubs
             app.MapGet("/{a}/{b}/{page:int}/{name}", (string a, string b, int page, string name) =>
             {
                 var films = Find(name);
-                var pages = (films.Length + PageSize - 1) / PageSize;
-                var pager = pages == 0 ? "" : "<div class=\"pager\">" + string.Concat(Enumerable.Range(1, pages)
+                var pages = films.Length / PageSize + 1;
+                var pager = "<div class=\"pager\">" + string.Concat(Enumerable.Range(1, pages)
                     .Select(p => $"<a href=\"/{a}/{b}/{p}/{name}\"><div>{p}</div></a>")) + $"<a href=\"/{a}/{b}/{Math.Min(page + 1, pages)}/{name}\"><div>&gt;</div></a></div>";
                 return Html(pager + string.Concat(films.Skip((page - 1) * PageSize).Take(PageSize)
                     .Select(f => $"<div class=\"liste_film_tm\"><div class=\"liste_item_titre\">{f.Title}</div><div class=\"info_film\"><div id=\"val_year\">&nbsp;&nbsp;{f.Year}</div></div></div>")));
@@ -53,7 +54,7 @@ namespace Stubs
             app.MapGet("/liste/{name}", (string name) =>
             {
                 var films = Find(name);
-                var pages = (films.Length + PageSize - 1) / PageSize;
+                var pages = films.Length / PageSize + 1;
                 return Html("<ul class=\"eipa-pages\">" + string.Concat(Enumerable.Range(1, pages).Select(p => $"<li class=\"eipa-page\"><a href=\"#page-{p}/\">{p}</a></li>"))
                     + "</ul><ul id=\"list\"></ul><footer class=\"lafo-footer\">.</footer><script>var films = " + JsonSerializer.Serialize(films.Select(f => new[] { f.Title, f.Year }))
                     + $";function show() {{ var j = (location.hash.match(/page-(\\d+)/) || [0, 1])[1]; document.getElementById('list').innerHTML = films.slice((j - 1) * {PageSize}, j * {PageSize})"

@@ -101,13 +101,15 @@ namespace GoogleMoviesParser.Tests
         [Fact]
         public void GoogleAppendsTheFilmsThatMatchTheSearchText()
         {
+            // A second run appends no film that the category already holds.
+            Assert.Equal(0, ProgramTests.Run("provider-by-google").ExitCode);
             AssertParsed("provider-by-google", "google", "Alien 1979", "Blade Runner 1982", "Matrix 1999", "Interstellar 2014");
         }
 
         [Fact]
         public void SensCritiqueKeepsEachFilmOfEveryPageOnceWithItsYearUnbracketed()
         {
-            AssertParsed("provider-by-senscritique", "Sens Critic", "Interstellar 2014", "Jurassic Park 1993", "Les Aventuriers de l'arche perdue 1981");
+            AssertParsed("provider-by-senscritique", "Sens Critic", "Matrix 1999", "Interstellar 2014", "Jurassic Park 1993", "Les Aventuriers de l'arche perdue 1981");
         }
 
         [Fact]

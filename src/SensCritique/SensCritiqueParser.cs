@@ -60,11 +60,16 @@ namespace GoogleMoviesParser.SensCritique
                         // is absent.
                         var items = PageResult.SelectNodes("//li[contains(@class,'elli-item')]") ?? PageResult.SelectNodes("//li[contains(@class,'elpo-item')]");
 
-                        // Leaves the category lambda: remaining pages and the save are skipped.
-                        // Unlike the other parsers, exceptions here are not caught and stop the
-                        // whole run.
+                        // A page without films is passed over once films were found, so the
+                        // later pages are read and the category saved; a category without any so
+                        // far is left as stored. Unlike the other parsers, exceptions here are not
+                        // caught and stop the whole run.
                         if (items == null)
+                        {
+                            if (category.Movies.Any())
+                                continue;
                             return;
+                        }
 
                         items.ForEach(item =>
                         {
